@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using Xunit;
 
@@ -22,6 +23,42 @@ namespace OBSWSNeo.Tests
             Assert.True(disconnected.Wait(TimeSpan.FromSeconds(10)), "onDisconnected did not fire");
             Assert.False(connected.IsSet);
             Assert.False(refused.isConnected);
+        }
+
+        [Fact]
+        public void Connect_AddressThatIsNoUri_PrintsAndStaysDisconnected()
+        {
+            var printed = new StringWriter();
+            var stdout = Console.Out;
+            var obs = new OBSWebSokcet { Address = "no uri", Password = Host.Password };
+            Console.SetOut(printed);
+            try
+            {
+                obs.Connect();
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+            }
+            Assert.NotEqual("", printed.ToString());
+            Assert.False(obs.isConnected);
+            obs.Dispose();
+        }
+
+        [Fact]
+        public void Disconnect_FiresOnDisconnected_AndDisposeClosesTheSocket()
+        {
+            var disconnected = false;
+            var obs = Host.Connect();
+            obs.onDisconnected = () => disconnected = true;
+            obs.Disconnect();
+            Assert.True(disconnected);
+            Assert.False(obs.isConnected);
+            obs.Dispose();
+
+            obs = Host.Connect();
+            obs.Dispose();
+            Assert.False(obs.isConnected);
         }
     }
 }
