@@ -23,7 +23,9 @@ obs.onSceneTransitionEnded = name =>
 obs.Connect();
 if (WaitHandle.WaitAny(new[] { connected.WaitHandle, disconnected.WaitHandle }, 10000) != 0)
 {
-    Console.WriteLine($"OBS closed the connection to {obs.Address} (wrong password?)");
+    Console.WriteLine(disconnected.IsSet
+        ? $"OBS closed the connection to {obs.Address} (wrong password?)"
+        : $"OBS at {obs.Address} did not answer");
     return 1;
 }
 Console.WriteLine($"Connected to {obs.Address}");
