@@ -198,9 +198,9 @@ namespace OBSWSNeo.Tests
             Assert.Equal(0, ffmpeg.ExitCode);
             CreateScene("Media");
             CreateInput("Media", "Clip", "ffmpeg_source", new JObject { ["local_file"] = clip, ["looping"] = true, ["restart_on_activate"] = false });
-            var input = new JObject { ["inputName"] = "Clip" };
-            Func<int> cursor = () => (int)Host.Request("GetMediaInputStatus", input)["mediaCursor"];
-            Assert.True(Host.Until(() => (string)Host.Request("GetMediaInputStatus", input)["mediaState"] == "OBS_MEDIA_STATE_PLAYING"));
+            Func<JObject> status = () => Host.Request("GetMediaInputStatus", new JObject { ["inputName"] = "Clip" });
+            Func<int> cursor = () => (int)status()["mediaCursor"];
+            Assert.True(Host.Until(() => (string)status()["mediaState"] == "OBS_MEDIA_STATE_PLAYING"));
             // Five seconds ahead, where playing on would take more than the two seconds allowed.
             var target = (cursor() / 1000 + 5) % 10 * 1000;
             obs.SetMediaInputCursor("Clip", target);
