@@ -731,10 +731,7 @@ namespace OBSWSNeo
                                 {
                                     try
                                     {
-                                        // Only GetSceneItemList writes to RequestSourceData, so
-                                        // the requestID passed to the callback is always an empty
-                                        // string here.
-                                        string requestID = RequestSourceData.ContainsKey((string)d4["requestId"]) ? RequestSourceData[(string)d4["requestId"]] : "";
+                                        string requestID = (string)d4["requestId"];
                                         onGetRecordDirectory(requestID, responseDirectory);
                                     }
                                     catch(Exception e)
@@ -926,17 +923,17 @@ namespace OBSWSNeo
         private int SceneItemId = -1;
         
         /// <summary>
-        /// With the default searchOffset of -1, the key is still sent, and it is sent literally as
-        /// "?searchOffset". The method returns -1 when an op 6 echo has reset the result, and the
+        /// searchOffset is the number of matches to skip; the default 0 gives the first match and
+        /// -1 the last. The method returns -1 when an op 6 echo has reset the result, and the
         /// previous ID when the wait times out.
         /// </summary>
-        public int GetSceneItemId(string sceneName, string sourceName, int searchOffset = -1)
+        public int GetSceneItemId(string sceneName, string sourceName, int searchOffset = 0)
         {
             stayGetSceneItemId.Reset();
             JObject d = new JObject();
             d["sceneName"] = sceneName;
             d["sourceName"] = sourceName;
-            d["?searchOffset"] = searchOffset;
+            d["searchOffset"] = searchOffset;
             SendRequest("GetSceneItemId", d);
             stayGetSceneItemId.Wait(WS_TIMEOUT);
             return SceneItemId;
