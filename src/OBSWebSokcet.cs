@@ -171,9 +171,8 @@ namespace OBSWSNeo
                         continue;
                     }
 
-                    // A fresh zeroed buffer is allocated for each message. A text message longer
-                    // than 81290 bytes is cut off at that length, because the continuation loop
-                    // below stops when the buffer is full.
+                    // A fresh zeroed buffer is allocated for each message. The continuation loop
+                    // below doubles it whenever a longer text message fills it.
                     var s = new byte[81290];
                     var receiveBuffer = new ArraySegment<byte>(s);
                     Array.Clear(s, 0, s.Length);
@@ -201,7 +200,7 @@ namespace OBSWSNeo
                         var recieveCount = result.Count;
                         while (result.EndOfMessage == false)
                         {
-                            if (recieveCount >= s.Length) break;
+                            if (recieveCount >= s.Length) Array.Resize(ref s, s.Length * 2);
                             // Each later fragment is appended after the bytes already received.
                             // For example, with 60000 bytes in, the next read gets a window of
                             // 21290 bytes starting at offset 60000.
@@ -211,11 +210,8 @@ namespace OBSWSNeo
                         }
                         try
                         {
-                            // The whole buffer is decoded and then cut to recieveCount characters.
-                            // For ASCII payloads characters and bytes match one to one. For
-                            // multibyte UTF-8 the cut falls on the zero-filled tail, which only
-                            // adds trailing NUL characters.
-                            WSocket_MessageReceived(this, System.Text.Encoding.UTF8.GetString(s).Substring(0, recieveCount));
+                            // Only the recieveCount bytes received are decoded.
+                            WSocket_MessageReceived(this, System.Text.Encoding.UTF8.GetString(s, 0, recieveCount));
                         }
                         catch { }
                     }
@@ -232,44 +228,47 @@ namespace OBSWSNeo
         /// <param name="Data">送信するデータ</param>
         public void Send(string Data)
         {
-            // The message is queued before the connection is checked. If the socket is not open,
-            // it stays queued and goes out on the next Send made while connected, unless Connect
-            // clears the queue first.
-            sendDataList.Add(Data);
-            // This loop drains the whole queue, so one call can send several messages that earlier
-            // calls left behind.
-            while ((sendDataList.Count > 0) && isConnected)
+            // The whole call holds sendDataListSyncObject, so the queue and the socket are used by
+            // one thread at a time; callers that already hold it enter again.
+            lock (sendDataListSyncObject)
             {
-                string sd = null;
-                lock (sendDataListSyncObject)
+                // The message is queued before the connection is checked. If the socket is not open,
+                // it stays queued and goes out on the next Send made while connected, unless Connect
+                // clears the queue first.
+                sendDataList.Add(Data);
+                // This loop drains the whole queue, so one call can send several messages that earlier
+                // calls left behind.
+                while ((sendDataList.Count > 0) && isConnected)
                 {
-                    sd = sendDataList[0];
-                    // Remove takes out the first equal string, which is the one just read at index
-                    // 0, so duplicate payloads are still sent in order.
-                    sendDataList.Remove(sd);
-                }
-                if (sd != null)
-                {
-                    try
+                    string sd = null;
+                    lock (sendDataListSyncObject)
                     {
-                        var byteRequest = new ArraySegment<byte>(System.Text.Encoding.UTF8.GetBytes(sd));
-                        // Send blocks synchronously until this frame is written. The callers hold
-                        // sendDataListSyncObject, which keeps frames from different threads from
-                        // being sent at the same time on one ClientWebSocket.
-                        wSocket.SendAsync(byteRequest, WebSocketMessageType.Text, true, tokenSource).ConfigureAwait(false).GetAwaiter().GetResult();
+                        sd = sendDataList[0];
+                        // Remove takes out the first equal string, which is the one just read at index
+                        // 0, so duplicate payloads are still sent in order.
+                        sendDataList.Remove(sd);
                     }
-                    catch (ObjectDisposedException)
+                    if (sd != null)
                     {
-                        // A disposed socket also stops the receive loop through the shared abort
-                        // flag.
-                        abortSendDataThread = true;
-                        break;
-                    }
-                    catch (Exception)
-                    {
-                        // On any other send failure the loop stops. The failed message has already
-                        // been removed from the queue and is not retried.
-                        break;
+                        try
+                        {
+                            var byteRequest = new ArraySegment<byte>(System.Text.Encoding.UTF8.GetBytes(sd));
+                            // Send blocks synchronously until this frame is written.
+                            wSocket.SendAsync(byteRequest, WebSocketMessageType.Text, true, tokenSource).ConfigureAwait(false).GetAwaiter().GetResult();
+                        }
+                        catch (ObjectDisposedException)
+                        {
+                            // A disposed socket also stops the receive loop through the shared abort
+                            // flag.
+                            abortSendDataThread = true;
+                            break;
+                        }
+                        catch (Exception)
+                        {
+                            // On any other send failure the loop stops. The failed message has already
+                            // been removed from the queue and is not retried.
+                            break;
+                        }
                     }
                 }
             }
