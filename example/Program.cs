@@ -24,7 +24,7 @@ obs.Connect();
 if (WaitHandle.WaitAny(new[] { connected.WaitHandle, disconnected.WaitHandle }, 10000) != 0)
 {
     Console.WriteLine(disconnected.IsSet
-        ? $"OBS closed the connection to {obs.Address} (wrong password?)"
+        ? $"No connection to {obs.Address}: OBS is not there, or closed it (wrong password?)"
         : $"OBS at {obs.Address} did not answer");
     return 1;
 }

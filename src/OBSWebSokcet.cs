@@ -159,12 +159,18 @@ namespace OBSWSNeo
             tokenSource = new CancellationToken();
 
             // The loop exits when abort is set or the socket is null. While the socket is
-            // connecting or closed, it polls once per second.
+            // connecting, it polls once per second; once it is closed or aborted (a failed connect
+            // or a dropped connection), it calls Disconnect and exits.
             while (true && !abortSendDataThread && (wSocket != null))
             {
                 try
                 {
                     if (abortSendDataThread) break;
+                    if (wSocket.State == WebSocketState.Closed || wSocket.State == WebSocketState.Aborted)
+                    {
+                        Disconnect();
+                        break;
+                    }
                     if (wSocket.State != WebSocketState.Open)
                     {
                         Thread.Sleep(1000);
@@ -316,8 +322,9 @@ namespace OBSWSNeo
                 var uri = new Uri(Address);
                 // ConnectAsync is not awaited, so Connect returns while the socket is still
                 // connecting. The receive loop polls until the state becomes Open, and onConnected
-                // fires only after the server's op 2 Identified message.
-                wSocket.ConnectAsync(uri, tokenSource);
+                // fires only after the server's op 2 Identified message. A failed connect is
+                // printed, and the receive loop then calls Disconnect.
+                wSocket.ConnectAsync(uri, tokenSource).ContinueWith(t => Console.WriteLine(t.Exception.InnerException.Message), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -335,13 +342,14 @@ namespace OBSWSNeo
         {
             try
             {
-                // Close and Dispose happen only while the socket is open. onDisconnected fires in
-                // every case, including when the receive loop calls this after the server has
-                // closed.
+                // The abort flag, Close and Dispose happen only while the socket is open.
+                // onDisconnected fires in every case, including when the receive loop calls this
+                // after the server has closed.
                 if ((wSocket != null) && isConnected)
                 {
                     try
                     {
+                        abortSendDataThread = true;
                         wSocket?.CloseAsync(WebSocketCloseStatus.NormalClosure, "closed", CancellationToken.None);
                         wSocket?.Dispose();
                     }
