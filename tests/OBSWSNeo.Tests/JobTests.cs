@@ -37,7 +37,8 @@ namespace OBSWSNeo.Tests
         private void CreateScene(string sceneName)
         {
             obs.SendRequest("CreateScene", new JObject { ["sceneName"] = sceneName });
-            Assert.True(Host.Until(() => obs.GetSceneList().Contains(sceneName)), sceneName);
+            // OBS lists a new scene a moment before requests can find it by name.
+            Assert.True(Host.Until(() => Host.Request("GetSceneItemList", new JObject { ["sceneName"] = sceneName }) != null), sceneName);
         }
 
         private void CreateInput(string sceneName, string inputName, string inputKind, JObject inputSettings = null)
