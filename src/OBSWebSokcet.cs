@@ -83,11 +83,11 @@ namespace OBSWSNeo
         private readonly List<string> sendDataList = new List<string>();
         private readonly object sendDataListSyncObject = new object();
         /// <summary>
-        /// Despite its name, this thread runs loop(), which only receives. Sending happens on the
-        /// caller's thread inside Send.
+        /// This thread runs loop(), which only receives. Sending happens on the caller's thread
+        /// inside Send.
         /// </summary>
-        private Thread sendDataThread;
-        private volatile bool abortSendDataThread;
+        private Thread receiveThread;
+        private volatile bool abortReceiveThread;
 
         /// <summary>
         /// WebSokcet Address
@@ -138,7 +138,7 @@ namespace OBSWSNeo
         {
             try
             {
-                abortSendDataThread = true;
+                abortReceiveThread = true;
                 if (wSocket != null)
                 {
                     wSocket.Dispose();
@@ -156,16 +156,16 @@ namespace OBSWSNeo
         {
             // A default CancellationToken can never be cancelled. This token is also passed to
             // ConnectAsync and SendAsync, so none of those calls can be cancelled through it.
-            tokenSource = new CancellationToken();
+            cancellationToken = new CancellationToken();
 
             // The loop exits when abort is set or the socket is null. While the socket is
             // connecting, it polls once per second; once it is closed or aborted (a failed connect
             // or a dropped connection), it calls Disconnect and exits.
-            while (true && !abortSendDataThread && (wSocket != null))
+            while (true && !abortReceiveThread && (wSocket != null))
             {
                 try
                 {
-                    if (abortSendDataThread) break;
+                    if (abortReceiveThread) break;
                     if (wSocket.State == WebSocketState.Closed || wSocket.State == WebSocketState.Aborted)
                     {
                         Disconnect();
@@ -179,12 +179,12 @@ namespace OBSWSNeo
 
                     // A fresh zeroed buffer is allocated for each message. The continuation loop
                     // below doubles it whenever a longer text message fills it.
-                    var s = new byte[81290];
-                    var receiveBuffer = new ArraySegment<byte>(s);
-                    Array.Clear(s, 0, s.Length);
+                    var buffer = new byte[81290];
+                    var receiveBuffer = new ArraySegment<byte>(buffer);
+                    Array.Clear(buffer, 0, buffer.Length);
                     // A null socket makes result null, and the next line then throws. The outer
                     // catch swallows that exception and the loop checks its condition again.
-                    var result = wSocket?.ReceiveAsync(receiveBuffer, tokenSource).ConfigureAwait(false).GetAwaiter().GetResult();
+                    var result = wSocket?.ReceiveAsync(receiveBuffer, cancellationToken).ConfigureAwait(false).GetAwaiter().GetResult();
                     if (result.MessageType == WebSocketMessageType.Close)
                     {
                         try
@@ -203,21 +203,21 @@ namespace OBSWSNeo
                     // not drained.
                     if (result.MessageType != WebSocketMessageType.Binary)
                     {
-                        var recieveCount = result.Count;
+                        var receiveCount = result.Count;
                         while (result.EndOfMessage == false)
                         {
-                            if (recieveCount >= s.Length) Array.Resize(ref s, s.Length * 2);
+                            if (receiveCount >= buffer.Length) Array.Resize(ref buffer, buffer.Length * 2);
                             // Each later fragment is appended after the bytes already received.
                             // For example, with 60000 bytes in, the next read gets a window of
                             // 21290 bytes starting at offset 60000.
-                            receiveBuffer = new ArraySegment<byte>(s, recieveCount, s.Length - recieveCount);
+                            receiveBuffer = new ArraySegment<byte>(buffer, receiveCount, buffer.Length - receiveCount);
                             result = wSocket?.ReceiveAsync(receiveBuffer, CancellationToken.None).ConfigureAwait(false).GetAwaiter().GetResult();
-                            recieveCount += result.Count;
+                            receiveCount += result.Count;
                         }
                         try
                         {
-                            // Only the recieveCount bytes received are decoded.
-                            WSocket_MessageReceived(this, System.Text.Encoding.UTF8.GetString(s, 0, recieveCount));
+                            // Only the receiveCount bytes received are decoded.
+                            WSocket_MessageReceived(this, System.Text.Encoding.UTF8.GetString(buffer, 0, receiveCount));
                         }
                         catch { }
                     }
@@ -260,13 +260,13 @@ namespace OBSWSNeo
                         {
                             var byteRequest = new ArraySegment<byte>(System.Text.Encoding.UTF8.GetBytes(sd));
                             // Send blocks synchronously until this frame is written.
-                            wSocket.SendAsync(byteRequest, WebSocketMessageType.Text, true, tokenSource).ConfigureAwait(false).GetAwaiter().GetResult();
+                            wSocket.SendAsync(byteRequest, WebSocketMessageType.Text, true, cancellationToken).ConfigureAwait(false).GetAwaiter().GetResult();
                         }
                         catch (ObjectDisposedException)
                         {
                             // A disposed socket also stops the receive loop through the shared abort
                             // flag.
-                            abortSendDataThread = true;
+                            abortReceiveThread = true;
                             break;
                         }
                         catch (Exception)
@@ -294,12 +294,12 @@ namespace OBSWSNeo
                         // The order matters here. First the flag is set so the old receive thread
                         // exits, then the old socket is closed and disposed, and only then is the
                         // old thread aborted.
-                        abortSendDataThread = true;
+                        abortReceiveThread = true;
                         wSocket?.CloseAsync(WebSocketCloseStatus.NormalClosure, "closed", System.Threading.CancellationToken.None);
                         wSocket?.Dispose();
                         var cts = new CancellationTokenSource();
                         var abort = cts.Token;
-                        sendDataThread?.Abort();
+                        receiveThread?.Abort();
                     }
                     catch
                     {
@@ -314,24 +314,24 @@ namespace OBSWSNeo
                 wSocket = new ClientWebSocket();
                 // The flag must be cleared before the new thread starts. Otherwise loop() would
                 // exit at once.
-                abortSendDataThread = false;
-                sendDataThread = new Thread(loop);
-                sendDataThread.IsBackground = true;
-                sendDataThread.Priority = ThreadPriority.Normal;
-                sendDataThread.Start();
+                abortReceiveThread = false;
+                receiveThread = new Thread(loop);
+                receiveThread.IsBackground = true;
+                receiveThread.Priority = ThreadPriority.Normal;
+                receiveThread.Start();
                 var uri = new Uri(Address);
                 // ConnectAsync is not awaited, so Connect returns while the socket is still
                 // connecting. The receive loop polls until the state becomes Open, and onConnected
                 // fires only after the server's op 2 Identified message. A failed connect is
                 // printed, and the receive loop then calls Disconnect.
-                wSocket.ConnectAsync(uri, tokenSource).ContinueWith(t => Console.WriteLine(t.Exception.InnerException.Message), TaskContinuationOptions.OnlyOnFaulted);
+                wSocket.ConnectAsync(uri, cancellationToken).ContinueWith(t => Console.WriteLine(t.Exception.InnerException.Message), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
             }
         }
-        CancellationToken tokenSource;
+        CancellationToken cancellationToken;
         private bool outputActive;
         private bool studioModeEnabled;
 
@@ -349,7 +349,7 @@ namespace OBSWSNeo
                 {
                     try
                     {
-                        abortSendDataThread = true;
+                        abortReceiveThread = true;
                         wSocket?.CloseAsync(WebSocketCloseStatus.NormalClosure, "closed", CancellationToken.None);
                         wSocket?.Dispose();
                     }
@@ -391,7 +391,7 @@ namespace OBSWSNeo
                 switch (op)
                 {
                     case 0: // Opcode 0→WebSocketServerから「Hello」メッセージ受信
-                        JObject Athentication = new JObject();
+                        JObject identify = new JObject();
                         JObject d = (JObject)json["d"];
                         string SendText;
                         // Authentication is done only when the Hello message carries an
@@ -404,25 +404,25 @@ namespace OBSWSNeo
                             string challenge = (string)AuthenticationCode["challenge"];
                             string secret = Password + salt;
                             SHA256 sha256 = new SHA256CryptoServiceProvider();
-                            byte[] sha_base64 = Encoding.UTF8.GetBytes(secret);
+                            byte[] secretBytes = Encoding.UTF8.GetBytes(secret);
                             // This is the first step: base64(SHA-256(password + salt)).
-                            string secret_currentRequest = Convert.ToBase64String(sha256.ComputeHash(sha_base64));
+                            string secret_currentRequest = Convert.ToBase64String(sha256.ComputeHash(secretBytes));
                             secret_currentRequest += challenge;
                             var data = Encoding.UTF8.GetBytes(secret_currentRequest);
                             // This is the second step: the final value is base64(SHA-256(step-one
                             // result + challenge)). Both steps use UTF-8 and standard base64
                             // encoding.
                             string secret_WebSocket = Convert.ToBase64String(sha256.ComputeHash(data));
-                            Athentication["authentication"] = secret_WebSocket;
+                            identify["authentication"] = secret_WebSocket;
                         }
-                        Athentication["rpcVersion"] = 1;
+                        identify["rpcVersion"] = 1;
                         // 255 is the event subscription bitmask sent in Identify. Only
                         // StreamStateChanged and SceneTransitionEnded are handled below.
-                        Athentication["eventSubscriptions"] = 255;
+                        identify["eventSubscriptions"] = 255;
                         SendText = new JObject
                         {
                             { "op",1 },
-                            { "d",Athentication }
+                            { "d",identify }
                         }.ToString();
                         // Send takes this same lock, so request payloads are serialized with the
                         // Identify send.
@@ -499,7 +499,7 @@ namespace OBSWSNeo
                                     break;
                                 case "GetSceneItemList":
                                     List<SourceItem> responseS = new List<SourceItem>();
-                                    getSceneList = new List<SourceItem>(responseS);
+                                    sceneItemList = new List<SourceItem>(responseS);
                                     stayGetSceneItemList.Set();
                                     break;
                                 case "GetInputSettings":
@@ -601,7 +601,7 @@ namespace OBSWSNeo
                                         SI.SourceName = (string)item["sourceName"];
                                         responseS.Add(SI);
                                     }
-                                    getSceneList = new List<SourceItem>(responseS);
+                                    sceneItemList = new List<SourceItem>(responseS);
                                     responseFlagS = true;
                                 }
                                 finally
@@ -964,7 +964,7 @@ namespace OBSWSNeo
         }
 
         private ManualResetEventSlim stayGetSceneItemList = new ManualResetEventSlim(false);
-        private List<SourceItem> getSceneList = new List<SourceItem>();
+        private List<SourceItem> sceneItemList = new List<SourceItem>();
         /// <summary>
         /// シーンアイテムの取得
         /// </summary>
@@ -977,7 +977,7 @@ namespace OBSWSNeo
             SendRequest("GetSceneItemList", d);
 
             stayGetSceneItemList.Wait(WS_TIMEOUT);
-            return getSceneList;
+            return sceneItemList;
         }
 
         private ManualResetEventSlim stayGetSceneTransitionList = new ManualResetEventSlim(false);
