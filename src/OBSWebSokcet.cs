@@ -297,8 +297,6 @@ namespace OBSWSNeo
                         abortReceiveThread = true;
                         wSocket?.CloseAsync(WebSocketCloseStatus.NormalClosure, "closed", System.Threading.CancellationToken.None);
                         wSocket?.Dispose();
-                        var cts = new CancellationTokenSource();
-                        var abort = cts.Token;
                         receiveThread?.Abort();
                     }
                     catch
@@ -432,7 +430,6 @@ namespace OBSWSNeo
                         }
                         break;
                     case 2: // Opcode2 → WebSocketから認証OK通知
-                        JObject d1 = (JObject)json["d"];
                         if (onConnected != null)
                         {
                             try
@@ -491,15 +488,12 @@ namespace OBSWSNeo
                         {
                             switch (RequestSourceID[(string)d3["requestId"]])
                             {
-                                // The new list is discarded, so SceneList is not reset here. Only
-                                // the wait is released.
+                                // SceneList is not reset here. Only the wait is released.
                                 case "GetSceneList": // GetSceneList
-                                    new List<string>();
                                     stayGetSceneList.Set();
                                     break;
                                 case "GetSceneItemList":
-                                    List<SourceItem> responseS = new List<SourceItem>();
-                                    sceneItemList = new List<SourceItem>(responseS);
+                                    sceneItemList = new List<SourceItem>();
                                     stayGetSceneItemList.Set();
                                     break;
                                 case "GetInputSettings":
@@ -548,7 +542,6 @@ namespace OBSWSNeo
                         // checked, so a failed request falls into the catch when responseData is
                         // missing, and the finally still releases the waiter with the old value.
                         if (!d4.ContainsKey("requestStatus")) { break; }
-                        JObject requestStatus = (JObject)d4["requestStatus"];
                         switch ((string)d4["requestType"]) //処理別で分岐
                         {
                             case "GetSceneList":
@@ -630,7 +623,6 @@ namespace OBSWSNeo
                             case "GetInputSettings":
                                 try
                                 {
-                                    var responseData = new List<SourceItem>();
                                     JObject InputSettingsData = (JObject)((JObject)d4["responseData"])["inputSettings"];
                                     InputSettings = InputSettingsData;
                                 }
@@ -642,7 +634,6 @@ namespace OBSWSNeo
                             case "GetReplayBufferStatus":
                                 try
                                 {
-                                    var responseDataReplaySource = new List<SourceItem>();
                                     // The explicit bool cast throws if outputActive is missing.
                                     // The old value is then kept and finally still releases the
                                     // waiter.
@@ -657,9 +648,7 @@ namespace OBSWSNeo
                             case "GetStudioModeEnabled":
                                 try
                                 {
-                                    var responseDataReplaySource = new List<SourceItem>();
-                                    bool replayBufferStatus = (bool)((JObject)d4["responseData"])["studioModeEnabled"];
-                                    studioModeEnabled = replayBufferStatus;
+                                    studioModeEnabled = (bool)((JObject)d4["responseData"])["studioModeEnabled"];
                                 }
                                 finally
                                 {
@@ -669,7 +658,6 @@ namespace OBSWSNeo
                             case "GetCurrentProgramScene":
                                 try
                                 {
-                                    var responseDataReplaySource = new List<SourceItem>();
                                     string currentProgramSceneName = (string)((JObject)d4["responseData"])["currentProgramSceneName"];
                                     currentProgramScene = currentProgramSceneName;
                                 }
@@ -681,7 +669,6 @@ namespace OBSWSNeo
                             case "GetCurrentSceneTransition":
                                 try
                                 {
-                                    var responseDataCurrentSceneTransition = new List<SourceItem>();
                                     string transitionName = (string)((JObject)d4["responseData"])["transitionName"];
                                     currentSceneTransition = transitionName;
                                 }
@@ -724,7 +711,6 @@ namespace OBSWSNeo
                                 string responseDirectory = null;
                                 try
                                 {
-                                    var responseDataRecoode = new List<SourceItem>();
                                     // ToString throws if recordDirectory is missing. In that case
                                     // the callback below still fires, but with a null directory.
                                     responseDirectory = ((JObject)d4["responseData"])["recordDirectory"].ToString();
@@ -750,7 +736,6 @@ namespace OBSWSNeo
                             case "GetSceneItemId":
                                 try
                                 {
-                                    var responseDataSceneItemId = new List<SourceItem>();
                                     // The explicit int cast throws on a missing or null value.
                                     // SceneItemId then keeps its previous value.
                                     int sceneItemId = (int)((JObject)d4["responseData"])["sceneItemId"];
