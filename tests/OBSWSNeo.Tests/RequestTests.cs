@@ -12,9 +12,9 @@ using Xunit;
 namespace OBSWSNeo.Tests
 {
     /// <summary>
-    /// Each job of OBSWebSokcet against the real OBS, through one connected client.
+    /// Each request and event of OBSWebSokcet against the real OBS, through one connected client.
     /// </summary>
-    public class JobTests : IClassFixture<JobTests.Client>
+    public class RequestTests : IClassFixture<RequestTests.Client>
     {
         public sealed class Client : IDisposable
         {
@@ -29,7 +29,7 @@ namespace OBSWSNeo.Tests
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
         private readonly OBSWebSokcet obs;
 
-        public JobTests(Client client)
+        public RequestTests(Client client)
         {
             obs = client.Obs;
         }
